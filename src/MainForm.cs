@@ -138,7 +138,9 @@ internal sealed class MainForm : Form
         Shown += async (_, _) => await InitializeBrowserAsync();
         // Layout is posted rather than run inline so the host has its new DPI-scaled size by the
         // time the browser is resized.
+#if !MONO
         DpiChanged += (_, _) => BeginInvoke(LayoutBrowserSurface);
+#endif
         KeyDown += HandleShortcut;
         FormClosed += (_, _) => { trayIcon.Visible = false; trayIcon.Dispose(); };
     }
