@@ -114,9 +114,8 @@ public class JobTests
             Ui.Run(async form =>
             {
                 Assert.StartsWith("发现星舟电脑桌面版 1.5.0", await Ui.Answer(DialogResult.No));
-                Task<string> answer = Ui.Answer(DialogResult.Yes);
+                _ = Ui.Answer(DialogResult.Yes, text => offer = text);
                 Ui.Get<Button>(form, "updateButton").PerformClick();
-                offer = await answer;
                 await Task.Delay(Timeout.Infinite);
             });
         }
@@ -147,7 +146,7 @@ public class JobTests
         File.Copy(Path.Combine(Portal.Stubs, ".run", "setup.exe"), installer, true);
         using (new Portal("1.5.0", installer))
         {
-            Task<string> offer = Ui.Answer(DialogResult.Yes, () => File.AppendAllText(installer, "changed after the check"));
+            Task<string> offer = Ui.Answer(DialogResult.Yes, _ => File.AppendAllText(installer, "changed after the check"));
             updateButton.PerformClick();
             await offer;
             Task<string> refused = Ui.Answer(DialogResult.OK);

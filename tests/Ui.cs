@@ -83,19 +83,28 @@ internal static class Ui
         Call(link, "OnLinkClicked", new LinkLabelLinkClickedEventArgs(link.Links[0]));
     }
 
-    /// <summary>Answers the next message box, after running first while it is open, and gives back its text.</summary>
-    public static Task<string> Answer(DialogResult answer, Action? first = null)
+    /// <summary>
+    /// Answers the next message box, after handing its text to first while it is open, and gives
+    /// back its text once the box has closed.
+    /// </summary>
+    public static Task<string> Answer(DialogResult answer, Action<string>? first = null)
     {
         var text = new TaskCompletionSource<string>();
+        Form? box = null;
         var timer = new System.Windows.Forms.Timer { Interval = 100 };
         timer.Tick += (_, _) =>
         {
-            if (OpenMessageBox() is not Form box) return;
-            timer.Dispose();
-            first?.Invoke();
-            string message = Get<string>(box, "msgbox_text");
-            Get<Button[]>(box, "buttons").First(b => b?.Text == answer.ToString()).PerformClick();
-            text.SetResult(message);
+            if (box is null && OpenMessageBox() is Form open)
+            {
+                box = open;
+                first?.Invoke(Get<string>(box, "msgbox_text"));
+                Get<Button[]>(box, "buttons").First(b => b?.Text == answer.ToString()).PerformClick();
+            }
+            else if (box is not null && OpenMessageBox() != box)
+            {
+                timer.Dispose();
+                text.SetResult(Get<string>(box, "msgbox_text"));
+            }
         };
         timer.Start();
         return text.Task;
