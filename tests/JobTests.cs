@@ -117,7 +117,7 @@ public class JobTests
                 _ = Ui.Answer(DialogResult.Yes, text => offer = text);
                 Ui.Get<Button>(form, "updateButton").PerformClick();
                 await Task.Delay(Timeout.Infinite);
-            });
+            }, exits: true);
         }
         Assert.Equal("发现星舟电脑桌面版 1.5.0，是否立即在 APP 内下载并安装？\n\n本次更新：\n修复即时沟通提醒，提升页面载入速度。", offer);
         Assert.Equal(Sha256(installer), Sha256(target));
@@ -128,34 +128,35 @@ public class JobTests
     {
         var unreachable = new Portal();
         Ui.Run(async form =>
-    {
-        var updateButton = Ui.Get<Button>(form, "updateButton");
-        var status = Ui.Get<ToolStripStatusLabel>(form, "statusLabel");
-        await Ui.Until(() => status.Text == "页面载入失败，请检查网络后刷新");
-        await Task.Delay(500);
-        Assert.Null(Ui.OpenMessageBox());
-        Task<string> failed = Ui.Answer(DialogResult.OK);
-        updateButton.PerformClick();
-        Assert.Equal("暂时无法检查更新，请稍后重试。", await failed);
-        unreachable.Dispose();
-        Task<string> current = Ui.Answer(DialogResult.OK);
-        updateButton.PerformClick();
-        Assert.Equal("当前已是最新版本 1.4.2。", await current);
-
-        string installer = Path.GetTempFileName();
-        File.Copy(Path.Combine(Portal.Stubs, ".run", "setup.exe"), installer, true);
-        using (new Portal("1.5.0", installer))
         {
-            Task<string> offer = Ui.Answer(DialogResult.Yes, _ => File.AppendAllText(installer, "changed after the check"));
+            var updateButton = Ui.Get<Button>(form, "updateButton");
+            var status = Ui.Get<ToolStripStatusLabel>(form, "statusLabel");
+            await Ui.Until(() => status.Text == "页面载入失败，请检查网络后刷新");
+            await Task.Delay(500);
+            Assert.Null(Ui.OpenMessageBox());
+            Task<string> failed = Ui.Answer(DialogResult.OK);
             updateButton.PerformClick();
-            await offer;
-            Task<string> refused = Ui.Answer(DialogResult.OK);
-            Assert.Equal("电脑端更新失败：\n安装包安全校验失败，请重新检查更新。", await refused);
-        }
-        await Ui.Until(() => updateButton.Enabled);
-        Assert.Equal("更新检查完成", status.Text);
-        Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "dorrito-windows-setup-v1.5.0.exe")));
-    });
+            Assert.Equal("暂时无法检查更新，请稍后重试。", await failed);
+            unreachable.Dispose();
+            Task<string> current = Ui.Answer(DialogResult.OK);
+            updateButton.PerformClick();
+            Assert.Equal("当前已是最新版本 1.4.2。", await current);
+
+            string installer = Path.GetTempFileName();
+            File.Copy(Path.Combine(Portal.Stubs, ".run", "setup.exe"), installer, true);
+            using (new Portal("1.5.0", installer))
+            {
+                Task<string> offer = Ui.Answer(DialogResult.Yes, _ => File.AppendAllText(installer, "changed after the check"));
+                updateButton.PerformClick();
+                await offer;
+                Task<string> refused = Ui.Answer(DialogResult.OK);
+                Assert.Equal("电脑端更新失败：\n安装包安全校验失败，请重新检查更新。", await refused);
+            }
+            File.Delete(installer);
+            await Ui.Until(() => updateButton.Enabled);
+            Assert.Equal("更新检查完成", status.Text);
+            Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "dorrito-windows-setup-v1.5.0.exe")));
+        });
     }
 
     private static string Sha256(string path)

@@ -35,18 +35,20 @@ internal static class Ui
 
     /// <summary>
     /// Runs a MainForm with Application.Run on the UI thread and, once shown, the steps; the form
-    /// closes after them. Returns when the form's message loop ends.
+    /// closes after them. Returns when the form's message loop ends, which only a client that
+    /// exits may end before the steps do.
     /// </summary>
-    public static void Run(Func<MainForm, Task> steps)
+    public static void Run(Func<MainForm, Task> steps, bool exits = false)
     {
         Exception? failure = null;
+        bool finished = false;
         using var ended = new ManualResetEventSlim();
         Work.Add(() =>
         {
             var form = new MainForm();
             form.Shown += async (_, _) =>
             {
-                try { await steps(form); }
+                try { await steps(form); finished = true; }
                 catch (Exception ex) { failure = ex; }
                 form.Close();
             };
@@ -55,6 +57,7 @@ internal static class Ui
         });
         Assert.True(ended.Wait(TimeSpan.FromSeconds(60)), "the client did not finish");
         if (failure is not null) throw new Exception(failure.Message, failure);
+        Assert.True(finished != exits, exits ? "the client did not exit" : "the client exited");
     }
 
     public static T Get<T>(object target, string name) => (T)target.GetType().GetField(name, Members)!.GetValue(target)!;
