@@ -128,7 +128,7 @@ namespace Microsoft.Web.WebView2.Core
             }
             Index = index;
             string title = success ? WebUtility.HtmlDecode(Regex.Match(page, "<title>(.*?)</title>", RegexOptions.Singleline | RegexOptions.IgnoreCase).Groups[1].Value.Trim()) : string.Empty;
-            view.Show(target, success ? title : page, success ? page : string.Empty);
+            view.ShowPage(target, success ? title : page, success ? page : string.Empty);
             if (title != DocumentTitle)
             {
                 DocumentTitle = title;
@@ -171,7 +171,7 @@ namespace Microsoft.Web.WebView2.WinForms
         public void Reload() { if (Source is not null) CoreWebView2!.Load(Source, CoreWebView2.Index, false); }
 
         /// <summary>Shows the heading (the title, or a failed load's error) and address, then each link of the page.</summary>
-        internal void Show(Uri address, string heading, string html)
+        internal void ShowPage(Uri address, string heading, string html)
         {
             while (page.Controls.Count > 0) page.Controls[0].Dispose();
             page.Controls.Add(new Label { AutoSize = true, Font = new Font(Font.FontFamily, 14, FontStyle.Bold), Text = heading + "\n" + address.AbsoluteUri });
