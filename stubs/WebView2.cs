@@ -96,6 +96,9 @@ namespace Microsoft.Web.WebView2.Core
             else NewWindowRequested?.Invoke(this, new CoreWebView2NewWindowRequestedEventArgs { Uri = target.AbsoluteUri });
         }
 
+        /// <summary>Loads the history entry index again, for back, forward and reload.</summary>
+        internal void Go(int index) => Load(History[index], index, false);
+
         /// <summary>Loads target as history entry index; a new entry drops the forward ones.</summary>
         internal async void Load(Uri target, int index, bool newEntry)
         {
@@ -164,11 +167,11 @@ namespace Microsoft.Web.WebView2.WinForms
             return Task.CompletedTask;
         }
 
-        public void GoBack() { if (CanGoBack) CoreWebView2!.Load(CoreWebView2.History[CoreWebView2.Index - 1], CoreWebView2.Index - 1, false); }
+        public void GoBack() { if (CanGoBack) CoreWebView2!.Go(CoreWebView2.Index - 1); }
 
-        public void GoForward() { if (CanGoForward) CoreWebView2!.Load(CoreWebView2.History[CoreWebView2.Index + 1], CoreWebView2.Index + 1, false); }
+        public void GoForward() { if (CanGoForward) CoreWebView2!.Go(CoreWebView2.Index + 1); }
 
-        public void Reload() { if (Source is not null) CoreWebView2!.Load(Source, CoreWebView2.Index, false); }
+        public void Reload() { if (Source is not null) CoreWebView2!.Go(CoreWebView2.Index); }
 
         /// <summary>Shows the heading (the title, or a failed load's error) and address, then each link of the page.</summary>
         internal void ShowPage(Uri address, string heading, string html)
