@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -120,7 +119,7 @@ public class JobTests
             }, exits: true);
         }
         Assert.Equal("发现星舟电脑桌面版 1.5.0，是否立即在 APP 内下载并安装？\n\n本次更新：\n修复即时沟通提醒，提升页面载入速度。", offer);
-        Assert.Equal(Sha256(installer), Sha256(target));
+        Assert.Equal(File.ReadAllBytes(installer), File.ReadAllBytes(target));
     }
 
     [Fact]
@@ -157,11 +156,5 @@ public class JobTests
             Assert.Equal("更新检查完成", status.Text);
             Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "dorrito-windows-setup-v1.5.0.exe")));
         });
-    }
-
-    private static string Sha256(string path)
-    {
-        using var sha = SHA256.Create();
-        return BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(path)));
     }
 }
