@@ -67,7 +67,12 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2DownloadStartingEventArgs : EventArgs { }
 
-    public class CoreWebView2ProcessFailedEventArgs : EventArgs { }
+    public enum CoreWebView2ProcessFailedKind { BrowserProcessExited }
+
+    public class CoreWebView2ProcessFailedEventArgs : EventArgs
+    {
+        public CoreWebView2ProcessFailedKind ProcessFailedKind { get; }
+    }
 
     public class CoreWebView2
     {
