@@ -198,8 +198,8 @@ internal sealed class MainForm : Form
             browser.CoreWebView2.DocumentTitleChanged += (_, _) => UpdateWindowState();
             browser.CoreWebView2.WebMessageReceived += BrowserWebMessageReceived;
             browser.CoreWebView2.DownloadStarting += (_, _) => BeginInvoke(() => statusLabel.Text = "文件正在下载，请在下载列表中查看");
-            // A dead browser process leaves the control unusable until it is made again, so the app restarts;
-            // a page process comes back by reloading.
+            // A dead browser process leaves the control unusable until it is made again, so the app
+            // restarts; a page process comes back by reloading.
             browser.CoreWebView2.ProcessFailed += (_, e) => BeginInvoke(() => { statusLabel.Text = "页面进程需要恢复"; if (e.ProcessFailedKind == CoreWebView2ProcessFailedKind.BrowserProcessExited) Application.Restart(); else browser.Reload(); });
             Navigate(HomeUrl);
             // Runs after the home page request so a slow version server does not delay the portal;
