@@ -253,7 +253,7 @@ internal sealed class MainForm : Form
     {
         // Posted to the UI thread because the tray icon, window state and popup may only be
         // touched there.
-        BeginInvoke((Action)(() =>
+        BeginInvoke(() =>
         {
             lastAlertUrl = string.IsNullOrWhiteSpace(url) ? HomeUrl : url;
             System.Media.SystemSounds.Exclamation.Play();
@@ -265,7 +265,7 @@ internal sealed class MainForm : Form
             // Flashes only when the user is elsewhere; the Activated handler stops it again.
             if (WindowState == FormWindowState.Minimized || !ContainsFocus) NativeMethods.StartTaskbarFlash(Handle);
             ShowMascotAlert(title, body, url, isChat);
-        }));
+        });
     }
 
     private void ShowMascotAlert(string title, string body, string url, bool isChat)
