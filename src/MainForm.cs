@@ -54,7 +54,7 @@ internal sealed class MainForm : Form
         BackColor = Color.White;
         KeyPreview = true;
 
-        trayIcon.Icon = this.Icon;
+        trayIcon.Icon = Icon;
         trayIcon.Text = "星舟即时沟通提醒";
         trayIcon.Visible = true;
         trayIcon.BalloonTipIcon = ToolTipIcon.Info;
