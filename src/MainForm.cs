@@ -473,11 +473,7 @@ internal sealed class MainForm : Form
             if (!string.Equals(actualHash, expectedHash, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("安装包安全校验失败，请重新检查更新。");
 
             statusLabel.Text = "下载完成，正在启动安装程序...";
-            var startInfo = new ProcessStartInfo(target)
-            {
-                UseShellExecute = true
-            };
-            Process.Start(startInfo);
+            Process.Start(new ProcessStartInfo(target) { UseShellExecute = true });
             // Set before Application.Exit so the finally block leaves the UI alone while the app
             // shuts down.
             launched = true;
