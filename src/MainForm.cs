@@ -195,7 +195,7 @@ internal sealed class MainForm : Form
             browser.CoreWebView2.NavigationStarting += BrowserNavigationStarting;
             browser.CoreWebView2.NavigationCompleted += BrowserNavigationCompleted;
             browser.CoreWebView2.NewWindowRequested += BrowserNewWindowRequested;
-            browser.CoreWebView2.DocumentTitleChanged += (_, _) => UpdateWindowState();
+            browser.CoreWebView2.DocumentTitleChanged += (_, _) => UpdateTitle();
             browser.CoreWebView2.WebMessageReceived += BrowserWebMessageReceived;
             browser.CoreWebView2.DownloadStarting += (_, _) => BeginInvoke(() => statusLabel.Text = "文件正在下载，请在下载列表中查看");
             // A dead browser process leaves the control unusable until it is made again, so the app
@@ -318,7 +318,7 @@ internal sealed class MainForm : Form
         progress.Visible = false;
         statusLabel.Text = e.IsSuccess ? "已连接" : "页面载入失败，请检查网络后刷新";
         ApplyDpiZoom();
-        UpdateWindowState();
+        UpdateTitle();
     }
 
     private void ApplyDpiZoom()
@@ -340,7 +340,7 @@ internal sealed class MainForm : Form
         else OpenExternal(e.Uri);
     }
 
-    private void UpdateWindowState()
+    private void UpdateTitle()
     {
         string title = browser.CoreWebView2 is null ? string.Empty : browser.CoreWebView2.DocumentTitle;
         pageTitle.Text = string.IsNullOrWhiteSpace(title) ? "智能物流供应链工作台" : title;
