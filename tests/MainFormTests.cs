@@ -10,7 +10,7 @@ using Xunit;
 
 namespace DorriTo.Desktop.Tests;
 
-public class JobTests
+public class MainFormTests
 {
     private const string Site = "https://www.oa-portal.example/smart-oa/";
 
